@@ -3,7 +3,7 @@ namespace Renrelia.Hostpanel.Plugins.NowPayments.Domain;
 internal sealed record NowPaymentsInvoiceOptions(
     bool FixedRate,
     bool FeePaidByUser,
-    string PayCurrency)
+    string? PayCurrency)
 {
     private const int MinPayCurrencyLength = 2;
     private const int MaxPayCurrencyLength = 20;

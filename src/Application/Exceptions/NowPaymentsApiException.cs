@@ -1,0 +1,39 @@
+using System;
+
+namespace Renrelia.Hostpanel.Plugins.NowPayments.Application.Exceptions;
+
+/// <summary>
+/// A NOWPayments call that failed. The message names the call, the kind of failure, the HTTP status and the
+/// error code, never the API key.
+/// </summary>
+public sealed class NowPaymentsApiException : Exception
+{
+    public NowPaymentsApiException(
+        NowPaymentsOperation operation,
+        NowPaymentsFailureKind kind,
+        int statusCode,
+        string? errorCode,
+        Exception? innerException = null)
+        : base(
+            $"NOWPayments {operation} failed: {kind}"
+            + (statusCode == 0 ? string.Empty : $", HTTP {statusCode}")
+            + (errorCode is null ? string.Empty : $", code {errorCode}")
+            + ".",
+            innerException)
+    {
+        Operation = operation;
+        Kind = kind;
+        StatusCode = statusCode;
+        ErrorCode = errorCode;
+    }
+
+    public NowPaymentsOperation Operation { get; }
+
+    public NowPaymentsFailureKind Kind { get; }
+
+    /// <summary>The HTTP status NOWPayments answered with, or 0 when there was no answer.</summary>
+    public int StatusCode { get; }
+
+    /// <summary>The error code NOWPayments gave, or null.</summary>
+    public string? ErrorCode { get; }
+}
