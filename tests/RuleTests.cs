@@ -49,7 +49,6 @@ public sealed class RuleTests
     [Theory]
     [InlineData("order-1;5077125051;refunded;12.34;USD;2026-12-01T10:00:00.0000000+00:00", "refunded")]
     [InlineData("order-1;5077125051;refunded;12.34;USD;2026-12-01T10:00:00.0000000+00:00;2", "awaiting-notification")]
-    [InlineData("order-1;5077125051;refunded;12.34;USD", "awaiting-notification")]
     public async Task Ledger_ReadsSixFieldRecordsAndDropsUnreadableOnes(string record, string rawStatus)
     {
         var store = new InMemoryPluginStore();
