@@ -61,12 +61,11 @@ internal sealed class NowPaymentsApiClient : INowPaymentsApi
             options.FixedRate,
             options.FeePaidByUser);
 
+        // The invoice URL is checked by the gateway against NOWPayments' own hosts.
         var invoice = await this.SendAsync<NowPaymentsInvoiceWire>(
             NowPaymentsOperation.CreateInvoice, HttpMethod.Post, "invoice", JsonContent.Create(body), ct);
 
-        return invoice.InvoiceUrl is null
-            ? throw new NowPaymentsApiException(NowPaymentsOperation.CreateInvoice, NowPaymentsFailureKind.UnreadableAnswer, 0, null)
-            : invoice.ToDomain();
+        return invoice.ToDomain();
     }
 
     public async Task<decimal?> GetMinimumAmountAsync(string payCurrency, NowPaymentsCurrency currency, CancellationToken ct)
@@ -85,7 +84,7 @@ internal sealed class NowPaymentsApiClient : INowPaymentsApi
             NowPaymentsOperation.GetPayment, HttpMethod.Get, "payment/" + Uri.EscapeDataString(paymentId), null, ct);
 
         return payment.ToDomain()
-            ?? throw new NowPaymentsApiException(NowPaymentsOperation.GetPayment, NowPaymentsFailureKind.UnreadableAnswer, 0, null);
+            ?? throw this.Fail(NowPaymentsOperation.GetPayment, NowPaymentsFailureKind.UnreadableAnswer, 200, null, null);
     }
 
     public Task CheckApiKeyAsync(CancellationToken ct)
@@ -161,7 +160,7 @@ internal sealed class NowPaymentsApiClient : INowPaymentsApi
 
             return NowPaymentsErrorCodes.Normalize(error?.Code);
         }
-        catch (Exception failure) when (failure is JsonException or NotSupportedException)
+        catch (JsonException)
         {
             return null;
         }

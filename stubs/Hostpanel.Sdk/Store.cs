@@ -40,12 +40,10 @@ public sealed class InMemoryPluginStore : IPluginStoreAdvanced
 {
     private readonly Dictionary<string, (string Value, DateTimeOffset Expires)> _entries = new(StringComparer.Ordinal);
     private readonly int? _maxEntries;
-    private readonly TimeProvider _time;
 
-    public InMemoryPluginStore(int? maxEntries = null, TimeProvider? time = null)
+    public InMemoryPluginStore(int? maxEntries = null)
     {
         _maxEntries = maxEntries;
-        _time = time ?? TimeProvider.System;
     }
 
     public Task<string?> GetAsync(string key, CancellationToken ct)
@@ -91,7 +89,7 @@ public sealed class InMemoryPluginStore : IPluginStoreAdvanced
             return false;
         }
 
-        if (entry.Expires > _time.GetUtcNow())
+        if (entry.Expires > DateTimeOffset.UtcNow)
         {
             return true;
         }
@@ -110,6 +108,6 @@ public sealed class InMemoryPluginStore : IPluginStoreAdvanced
             throw new PluginStoreQuotaException($"The store holds its limit of {_maxEntries} entries.");
         }
 
-        _entries[key] = (value, _time.GetUtcNow() + timeToLive);
+        _entries[key] = (value, DateTimeOffset.UtcNow + timeToLive);
     }
 }

@@ -15,7 +15,7 @@ var settings = app.Configuration.GetSection("NowPayments");
 var coins = settings.GetSection("Coins").GetChildren().ToDictionary(
     c => c.Key,
     c => (Min: c.GetValue<decimal>("MinAmount"), PriceUsd: c.GetValue<decimal>("PriceUsd")));
-var fiatToUsd = settings.GetSection("FiatToUsd").GetChildren().ToDictionary(c => c.Key, c => decimal.Parse(c.Value!, CultureInfo.InvariantCulture));
+var fiatToUsd = settings.GetSection("FiatToUsd").GetChildren().ToDictionary(c => c.Key, c => c.Get<decimal>());
 var invoices = new Dictionary<string, JsonObject>();
 var payments = new Dictionary<string, JsonObject>();
 var nextId = 5_000_000_000L;
@@ -128,7 +128,9 @@ app.MapPost("/stub/invoices/{iid}/payment", async (string iid, JsonObject body, 
 
         kept["payment_status"] = status;
         kept["updated_at"] = Now();
-        payment = (JsonObject)kept.DeepClone();
+        // A copy with its keys sorted, as the notification is signed.
+        payment = new JsonObject(kept.OrderBy(p => p.Key, StringComparer.Ordinal)
+            .Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone())));
         callback = invoice["ipn_callback_url"]!.GetValue<string>();
     }
 
@@ -137,10 +139,8 @@ app.MapPost("/stub/invoices/{iid}/payment", async (string iid, JsonObject body, 
         return Results.Json(new { payment, notification_status = (int?)null });
     }
 
-    // The notification is the payment with its keys sorted, signed with the IPN secret.
-    var sorted = new JsonObject(payment.OrderBy(p => p.Key, StringComparer.Ordinal)
-        .Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone())));
-    var text = sorted.ToJsonString(json);
+    // The notification is the payment, signed with the IPN secret.
+    var text = payment.ToJsonString(json);
     var signature = Convert.ToHexStringLower(
         HMACSHA512.HashData(Encoding.UTF8.GetBytes(settings["IpnSecret"]!), Encoding.UTF8.GetBytes(text)));
     var target = new Uri(callback);

@@ -21,19 +21,8 @@ public sealed class NowPaymentsApiException : Exception
             + ".",
             innerException)
     {
-        Operation = operation;
         Kind = kind;
-        StatusCode = statusCode;
-        ErrorCode = errorCode;
     }
 
-    public NowPaymentsOperation Operation { get; }
-
     public NowPaymentsFailureKind Kind { get; }
-
-    /// <summary>The HTTP status NOWPayments answered with, or 0 when there was no answer.</summary>
-    public int StatusCode { get; }
-
-    /// <summary>The error code NOWPayments gave, or null.</summary>
-    public string? ErrorCode { get; }
 }

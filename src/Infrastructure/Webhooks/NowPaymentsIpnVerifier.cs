@@ -43,7 +43,7 @@ internal sealed class NowPaymentsIpnVerifier : INowPaymentsIpnVerifier
 
         var actual = HMACSHA512.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(sorted.ToString()));
 
-        return expected.Length > 0 && CryptographicOperations.FixedTimeEquals(expected, actual);
+        return CryptographicOperations.FixedTimeEquals(expected, actual);
     }
 
     /// <summary>
