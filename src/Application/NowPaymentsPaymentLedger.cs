@@ -186,9 +186,7 @@ internal sealed class NowPaymentsPaymentLedger
         }
 
         // A time without an offset is taken as UTC. The round-trip format always writes one.
-        var updated = DateTimeStyles.AssumeUniversal;
-
-        if (!DateTimeOffset.TryParse(fields[5], CultureInfo.InvariantCulture, updated, out var moment))
+        if (!DateTimeOffset.TryParse(fields[5], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var moment))
         {
             return null;
         }

@@ -21,13 +21,11 @@ internal sealed record NowPaymentsPaymentWire(
     public NowPaymentsPayment? ToDomain()
     {
         // Timestamps without an offset are read as UTC rather than local time.
-        const DateTimeStyles Utc = DateTimeStyles.AssumeUniversal;
-
         // PaymentId must be non-empty ASCII digits; the currency is checked only when present.
         if (string.IsNullOrEmpty(this.PaymentId) || !this.PaymentId.All(char.IsAsciiDigit) ||
             !NowPaymentsOrderIds.IsValid(this.OrderId) || !NowPaymentsPayment.IsStatusWord(this.PaymentStatus) ||
             (this.PriceCurrency is not null && !NowPaymentsCurrencies.IsCode(this.PriceCurrency)) ||
-            !DateTimeOffset.TryParse(this.UpdatedAt, CultureInfo.InvariantCulture, Utc, out DateTimeOffset updatedAt))
+            !DateTimeOffset.TryParse(this.UpdatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset updatedAt))
         {
             return null;
         }
